@@ -1,0 +1,57 @@
+using System;
+
+namespace Ixritra.GravityAndMagneticsModeling.Blakely
+{
+    /// <summary>
+    /// Converts inclination, declination and azimuth in degrees into unit direction components.
+    /// </summary>
+    class DirectionCosines
+    {
+        /// <summary>
+        /// Pi divided by 180, rounded.
+        /// </summary>
+        private const double DegreeToRadians = 0.017453293;
+
+        public static void Calculate(
+            double inclination, double declination, double azimuth,
+            out double Xcomponent, out double componentY, out double componentZ)
+        {
+            inclination = inclination * DegreeToRadians;
+            // The check runs on the value in radians, not degrees.
+            if (isInclinationZero(inclination))
+            {
+                Xcomponent = 0.0;
+                componentY = 0.0;
+                componentZ = 1.0;
+                return;
+            }
+            
+            declination = declination * DegreeToRadians;
+            azimuth = azimuth * DegreeToRadians;
+            // The tolerance of 0.1 is in radians, about 5.7 degrees.
+            if (isDeclinationSameAsAzimuth(declination, azimuth))
+            {
+                Xcomponent = Math.Cos(inclination);
+                componentY = 0.0;
+                componentZ = Math.Sin(inclination);
+                return;
+            }
+
+            // X and Y are the horizontal projection rotated by declination minus azimuth, and Z is
+            // the vertical part.
+            Xcomponent = Math.Cos(inclination) * Math.Cos(declination - azimuth);
+            componentY = Math.Cos(inclination) * Math.Sin(declination - azimuth);
+            componentZ = Math.Sin(inclination);
+        }
+
+        private static bool isDeclinationSameAsAzimuth(double declination, double azimuth)
+        {
+            return Math.Abs(declination - azimuth) < 0.1;
+        }
+
+        private static bool isInclinationZero(double inclination)
+        {
+            return Math.Abs(90.0 - inclination) < 0.1;
+        }
+    }
+}
