@@ -168,9 +168,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                                         Z = Elevation * inputGridUnitsToMeters
                                     };
 
-                     // The sign is flipped before storing, so the written grid holds the negated
-                     // cell response.
-                     dvRow[x] = -this.CalculateCellResponse(observationPoint);
+                     dvRow[x] = this.CalculateCellResponse(observationPoint);
                 }
                 // Write a row of data
                 calculateGridPager.WriteRow(y, 0, 0, vvRow);
@@ -250,7 +248,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                                             Y = yValue,
                                             Z = (dvElevation[x]) * inputGridUnitsToMeters
                                         };
-                        dvRow[x] = -this.CalculateCellResponse(observationPoint);
+                        dvRow[x] = this.CalculateCellResponse(observationPoint);
                     }
                     // Write a row of data
                     calculateGridPager.WriteRow(y, 0, 0, vvRow);
