@@ -41,8 +41,8 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
         public Prism Prism { get; set; }
 
         /// <summary>
-        /// When true, rows are written in reverse Y order and the prism Y corners are swapped
-        /// before the row loop.
+        /// When true, the prism Y corners are swapped before the row loop and each observation Y
+        /// is mirrored about the prism centre.
         /// </summary>
         protected bool NeedToInverseYDirection { get; set; }
 
@@ -146,17 +146,14 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                 calculateGridPager.ReadRow(y, 0, 0, vvRow);
 
                 // Interpolate over the row
-                Int32 pagerY = y;
-                if (NeedToInverseYDirection)
-                {
-                    // Mirrors the row index within the range, for example with endRow 10, row 0
-                    // maps to Y index 9. This is relative to endRow, so it only matches the full
-                    // grid when startRow is 0.
-                    pagerY = endRow - y - 1;
-                }
                 // Y is taken from the grid origin plus row spacing, then scaled to metres like X
                 // and Z.
-                Double yValue = (InputGridProperties.Y0 + (InputGridProperties.dY * pagerY)) * inputGridUnitsToMeters;
+                Double yValue = (InputGridProperties.Y0 + (InputGridProperties.dY * y)) * inputGridUnitsToMeters;
+                if (NeedToInverseYDirection)
+                {
+                    // Mirrors the point about the prism centre, as the corners are mirrored.
+                    yValue = Prism.TopLeft.Y + Prism.BottomRight.Y - yValue;
+                }
 
                 for (Int32 x = 0; x < InputGridProperties.nX; x++)
                 {
@@ -229,15 +226,13 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                     // is then overwritten.
                     calculateGridPager.ReadRow(y, 0, 0, vvRow);
 
-                    Int32 pagerY = y;
+                    // Interpolate over the row
+                    Double yValue = (InputGridProperties.Y0 + (InputGridProperties.dY * y)) * inputGridUnitsToMeters;
                     if (NeedToInverseYDirection)
                     {
-                        // Same row mirroring as the constant elevation path, taken relative to
-                        // endRow.
-                        pagerY = endRow - y - 1;
+                        // Same mirroring about the prism centre as the constant elevation path.
+                        yValue = Prism.TopLeft.Y + Prism.BottomRight.Y - yValue;
                     }
-                    // Interpolate over the row
-                    Double yValue = (InputGridProperties.Y0 + (InputGridProperties.dY * pagerY)) * inputGridUnitsToMeters;
 
                     for (Int32 x = 0; x < InputGridProperties.nX; x++)
                     {

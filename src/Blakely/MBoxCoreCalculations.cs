@@ -30,7 +30,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
 
         public MBoxCoreCalculations()
         {
-            // The magnetic calculation writes rows in reverse Y order.
+            // The formula's y axis points south, so the geometry is mirrored in Y.
             NeedToInverseYDirection = true;
         }
 
