@@ -61,7 +61,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
         /// <summary>
         /// Starts at 1 and stays 1 unless a projection with units is read from the input grid.
         /// </summary>
-        private double inputGridUnitsToMeters = 1;
+        protected double inputGridUnitsToMeters = 1;
         protected CIPJ projection;
         protected double maxElevation;
         protected double minElevation;

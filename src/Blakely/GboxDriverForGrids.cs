@@ -149,8 +149,9 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
 
         private void ComputeBouguerRegionalCorrection()
         {
-            double gSlab = BouguerCorrection.GetGravityResponse(Rho, SlabThickness);
             ComputeLocalBouguerContribution();
+            // The thickness is in grid units; the pass above has read their scale to metres.
+            double gSlab = BouguerCorrection.GetGravityResponse(Rho, SlabThickness * inputGridUnitsToMeters);
             // Needs calculateGridPager filled by the local slab pass just above.
             SeedAcumulatorWithTheDifference(gSlab);
         }
