@@ -197,14 +197,16 @@ namespace Ixritra.GravityAndMagneticsModeling.Tests
         [Fact]
         public void GBoxForGridsWithTheSlabCorrectionGivesTheSlabTermOverAUniformLayer()
         {
-            // The slab term of 100 m, and of 100 ft (30.48 m).
-            foreach ((string unit, double slab) in new[] { ("m 1", 0.04193 * 2.67 * 100), ("ft 0.3048", 0.04193 * 2.67 * 30.48) })
+            // The slab term of 100 m, of 100 ft (30.48 m), and of 100 m where a comma is the decimal separator.
+            foreach ((string unit, double slab, string culture) in new[] { ("m 1", 0.04193 * 2.67 * 100, ""), ("ft 0.3048", 0.04193 * 2.67 * 30.48, ""), ("m 1", 0.04193 * 2.67 * 100, "de-DE") })
             {
+                CultureInfo.CurrentCulture = new CultureInfo(culture);
                 LoadGBoxForGrids((row, column) => -100, 100, unit);
                 BlakelyGX.GBoxForGrids();
                 foreach (double node in ReadGrid("grids.grd").SelectMany(row => row))
                     Assert.Equal(slab, node, slab * 0.001);
             }
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using Ixritra.GravityAndMagneticsModeling.Core.Gravity;
 using Ixritra.Desktop.GXNet;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using Spatial.Geometry;
 
 namespace Ixritra.GravityAndMagneticsModeling.Blakely
@@ -161,8 +162,9 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             CPGEXP expression = CPGEXP.Create();
             expression.AddPager(accumulateCalculateGridPager, "ac");
             expression.AddPager(calculateGridPager, _n("calc"));
-            // gSlab is formatted into the expression text with the current culture.
-            expression.DoFormula(string.Format(_n("ac = {0} - calc;"), gSlab), 1024);
+            // gSlab is formatted into the expression text with the invariant culture, so its
+            // decimal separator is a point whatever the machine's culture.
+            expression.DoFormula(string.Format(CultureInfo.InvariantCulture, _n("ac = {0} - calc;"), gSlab), 1024);
             expression.Dispose();
             expression = null;
         }
