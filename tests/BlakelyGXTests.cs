@@ -156,7 +156,8 @@ namespace Ixritra.GravityAndMagneticsModeling.Tests
         [Fact]
         public void MBoxOfAnOffCentrePrismMatchesTheDipoleSum()
         {
-            foreach ((double inclination, double declination) in new[] { (90.0, 0.0), (60.0, 30.0) })
+            // A declination of 94 lies 4 degrees off the formula's azimuth of 90.
+            foreach ((double inclination, double declination) in new[] { (90.0, 0.0), (60.0, 30.0), (60.0, 94.0) })
             {
                 LoadMBox(10, inclination, declination);
                 BlakelyGX.MBox();

@@ -28,7 +28,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             
             declination = declination * DegreeToRadians;
             azimuth = azimuth * DegreeToRadians;
-            // The tolerance of 0.1 is in radians, about 5.7 degrees.
+            // Only when the two are equal does the horizontal part lie wholly along X.
             if (isDeclinationSameAsAzimuth(declination, azimuth))
             {
                 Xcomponent = Math.Cos(inclination);
@@ -46,7 +46,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
 
         private static bool isDeclinationSameAsAzimuth(double declination, double azimuth)
         {
-            return Math.Abs(declination - azimuth) < 0.1;
+            return declination == azimuth;
         }
 
         private static bool isInclinationZero(double inclination)
