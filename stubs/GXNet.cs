@@ -156,6 +156,8 @@ namespace GeoEngine.Core.GXNet
 
         public void ReadRow(int row, int column0, int count, CVV vv)
         {
+            if (row < 0 || row >= values.GetLength(0))
+                throw new CERROR("Row " + row + " is outside the pager's " + values.GetLength(0) + " rows.");
             if (count == 0) count = values.GetLength(1) - column0;
             for (int i = 0; i < count; i++)
                 vv.values[i] = values[row, column0 + i];

@@ -177,12 +177,19 @@ namespace Ixritra.GravityAndMagneticsModeling.Tests
         }
 
         [Fact]
-        public void MBoxAbortsWhenTheObservationIsInsideThePrism()
+        public void AnAbortOrAGxErrorStopsTheRunAndWritesNoGrid()
         {
             LoadMBox(-100, 90, 0);
             CERROR error = Assert.Throws<CERROR>(() => BlakelyGX.MBox());
             Assert.Equal("Observation elevation cannot be inside the prism.", error.Message);
             Assert.False(File.Exists(In("mbox.grd")));
+
+            // An input grid of 3 rows where NY says 5: reading its fourth row is a GX error.
+            LoadParameters(GBox, Layout(0, 0, 50, 50, 5, 5).Concat(Prism(50, 0, -100, 150, 100, -200)).Concat(new (string, object)[] {
+                ("DENSITY", 2.67), ("INPUT_GRID_FILENAME", WriteGrid("short.grd", 5, 3, "50 50 0 0 0 m 1", (row, column) => 10)),
+                ("OUTPUT_GRID_FILENAME", In("short_out.grd")) }).ToArray());
+            Assert.Throws<CERROR>(() => BlakelyGX.GBox());
+            Assert.False(File.Exists(In("short_out.grd")));
         }
 
         private void LoadGBoxForGrids(Func<int, int, double> top, double slabThickness, string unit)

@@ -258,9 +258,10 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             }
             catch (CERROR err)
             {
-                // GX errors are only traced, not rethrown, so rows after the failure stay
-                // unwritten and the caller is not told.
+                // GX errors are traced and passed on, so the caller does not go on to write a
+                // partly computed grid.
                 Trace.Write(err);
+                throw;
             }
             finally
             {
