@@ -222,7 +222,11 @@ namespace Ixritra.GravityAndMagneticsModeling.Tests
         {
             // One column at row 1, column 3 (node 150, 50); every other has zero thickness.
             LoadGBoxForGrids((row, column) => row == 1 && column == 3 ? -100 : -200, 0, "m 1");
+            // A batch run stays a batch run.
+            CSYS.SetInteractive(0);
             BlakelyGX.GBoxForGrids();
+            Assert.Equal(0, CSYS.iInteractive());
+            CSYS.SetInteractive(1);
             double[][] grids = ReadGrid("grids.grd");
 
             LoadParameters(GBox, Layout(0, 0, 50, 50, 5, 5).Concat(Prism(125, 25, -100, 175, 75, -200)).Concat(new (string, object)[] {

@@ -88,13 +88,14 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                         Prism.BottomRight.Z = prismMinZ;
 
                         // Interactive mode is switched off around the inner full-grid pass so it
-                        // does not take over the outer progress bar. It is then set back to 1
-                        // whatever it was before.
+                        // does not take over the outer progress bar. It is then set back to what
+                        // it was before.
+                        Int32 interactive = CSYS.iInteractive();
                         CSYS.SetInteractive(0);
                         // Each nonzero cell runs a full pass over every grid node, so the cost is
                         // roughly nX*nY squared.
                         CalculateGridResponseGivenInputGrid(0, InputGridProperties.nY);
-                        CSYS.SetInteractive(1);
+                        CSYS.SetInteractive(interactive);
                         // Reads calculateGridPager, so it must come before RelaseAllResources
                         // disposes it.
                         AddCellContributionToAccumulatorPager();
