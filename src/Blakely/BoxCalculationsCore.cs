@@ -177,6 +177,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                     CSYS.ProgUpdateL(y, (Int32)endRow);
                 }
             }
+            vvRow.Dispose();
         }
 
         /// <summary>

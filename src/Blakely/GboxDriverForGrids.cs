@@ -115,10 +115,15 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             CSYS.Progress(0);
 
             WriteOutputGrid();
+            accumulateCalculateGridPager.Dispose();
+            topGridPg.Dispose();
+            bottomGridPg.Dispose();
+            topVV.Dispose();
+            bottomVV.Dispose();
             DateTime endTime = DateTime.Now;
 
-            // TimeSpan.Minutes is only the minutes part, so a run of 1 h 5 min reports 5.
-            string traceMessage = string.Format(_("Gbox for {0} x {1} grid took {2}"), InputGridProperties.nY, InputGridProperties.nX, (endTime - startTime).Minutes);
+            // The whole elapsed time in minutes.
+            string traceMessage = string.Format(_("Gbox for {0} x {1} grid took {2}"), InputGridProperties.nY, InputGridProperties.nX, (endTime - startTime).TotalMinutes);
             Trace.TraceInformation(traceMessage);
         }
 
