@@ -100,20 +100,18 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
 
         private double MagneticResponseOfInfinitelyLongPrism(IPoint observationPoint, double elevation)
         {
-            double uGrid = 0.0;
-            double[] d1 = new double[2];
             double[] dx = new double[2];
             double[] dy = new double[2];
 
-            d1[0] = Prism.TopLeft.X - observationPoint.X;
-            d1[1] = Prism.BottomRight.X - observationPoint.X;
-            dx[0] = Prism.TopLeft.Y - observationPoint.Y;
-            dx[1] = Prism.BottomRight.Y - observationPoint.Y;
+            dx[0] = Prism.TopLeft.X - observationPoint.X;
+            dx[1] = Prism.BottomRight.X - observationPoint.X;
+            dy[0] = Prism.TopLeft.Y - observationPoint.Y;
+            dy[1] = Prism.BottomRight.Y - observationPoint.Y;
             // The vertical offset is taken as an absolute value, so points above and below give
             // the same depth.
             double dz = Math.Abs(elevation - observationPoint.Z);
-            uGrid = calculateFormula(d1[0], dx[0], dz) - calculateFormula(d1[0], dx[1], dz);
-            uGrid += calculateFormula(d1[1], dx[1], dz) - calculateFormula(d1[1], dx[0], dz);
+            double uGrid = calculateFormula(dx[0], dy[0], dz) - calculateFormula(dx[0], dy[1], dz);
+            uGrid += calculateFormula(dx[1], dy[1], dz) - calculateFormula(dx[1], dy[0], dz);
             // Scales by magnetisation M and a factor of 100.
             uGrid = uGrid * M * 100;
 
@@ -124,7 +122,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
         {
             // Nudges points off the vertical edge, where r would be zero and the logs and
             // arctangents undefined.
-            if (dx == 0.0 && dy == 0.0) { dx = dy = 0.01; };
+            if (dx == 0.0 && dy == 0.0) { dx = dy = 0.01; }
             if (dz == 0.0)
                 if (dx == 0.0 || dy == 0.0) dz = 0.01;
             double dxx = dx * dx;
