@@ -49,8 +49,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
         {
             // Replaces the shared Prism, so later calls on this instance use prismIn.
             this.Prism = prismIn;
-            double result = GravityResponseOfAPrism_Raw(observationPoint);
-            return result;
+            return GravityResponseOfAPrism_Raw(observationPoint);
         }
 
         private double GravityResponseOfAPrism_Raw(IPoint observationPoint)
@@ -68,8 +67,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             dY[1] = -(observationPoint.Y - Prism.BottomRight.Y);
             dZ[1] = -(observationPoint.Z - Prism.BottomRight.Z);
 
-            double gzVal = calculateFormula(dX, dY, dZ);
-            return gzVal;
+            return calculateFormula(dX, dY, dZ);
         }
 
         /// <summary>
@@ -80,7 +78,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
         {
             double result = 0.0;
 
-            short[] signn = { -1, 1 };
+            short[] signs = { -1, 1 };
 
             for (int i = 0; i < 2; i++)
             {
@@ -91,7 +89,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                         double r = Math.Sqrt(dX[i] * dX[i] + dY[j] * dY[j] + dZ[k] * dZ[k]);
                         // The sign is the product of the three corner signs, for example -1 * 1 *
                         // 1 = -1.
-                        Int32 sign = signn[i] * signn[j] * signn[k];
+                        Int32 sign = signs[i] * signs[j] * signs[k];
                         double zx = Math.Atan2(dX[i] * dY[j], dZ[k] * r);
                         if ((zx < 0.0) && (dZ[k] < 0.0))
                         {
