@@ -14,13 +14,13 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
 
         public static void Calculate(
             double inclination, double declination, double azimuth,
-            out double Xcomponent, out double componentY, out double componentZ)
+            out double componentX, out double componentY, out double componentZ)
         {
             inclination = inclination * DegreeToRadians;
             // The check runs on the value in radians, not degrees.
-            if (isInclinationZero(inclination))
+            if (isInclinationVertical(inclination))
             {
-                Xcomponent = 0.0;
+                componentX = 0.0;
                 componentY = 0.0;
                 componentZ = 1.0;
                 return;
@@ -31,7 +31,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             // Only when the two are equal does the horizontal part lie wholly along X.
             if (isDeclinationSameAsAzimuth(declination, azimuth))
             {
-                Xcomponent = Math.Cos(inclination);
+                componentX = Math.Cos(inclination);
                 componentY = 0.0;
                 componentZ = Math.Sin(inclination);
                 return;
@@ -39,7 +39,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
 
             // X and Y are the horizontal projection rotated by declination minus azimuth, and Z is
             // the vertical part.
-            Xcomponent = Math.Cos(inclination) * Math.Cos(declination - azimuth);
+            componentX = Math.Cos(inclination) * Math.Cos(declination - azimuth);
             componentY = Math.Cos(inclination) * Math.Sin(declination - azimuth);
             componentZ = Math.Sin(inclination);
         }
@@ -49,7 +49,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
             return declination == azimuth;
         }
 
-        private static bool isInclinationZero(double inclination)
+        private static bool isInclinationVertical(double inclination)
         {
             return Math.Abs(90.0 - inclination) < 0.1;
         }
