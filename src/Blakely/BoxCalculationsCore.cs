@@ -174,7 +174,7 @@ namespace Ixritra.GravityAndMagneticsModeling.Blakely
                 if (CSYS.iInteractive() == 1)
                 {
                     // Reports progress as the row index out of endRow.
-                    CSYS.ProgUpdateL(y, (Int32)endRow);
+                    CSYS.ProgUpdateL(y, endRow);
                 }
             }
             vvRow.Dispose();
